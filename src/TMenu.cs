@@ -191,9 +191,8 @@ namespace Borland.Vcl
 					MenuItemText = DoGetMenuString(Menu, (uint) I, 1024);
 					MenuItem = Borland.Delphi.Units.System.BytesOf(MenuItemText);
 					MenuItemLen = MenuItem==null?0:MenuItem.Length;
-					// A single doubling is assumed to be enough. A caption longer than the
-					// buffer's current size would overflow it.
-					if ((ImageLen + MenuItemLen + 4) > r0)
+					// The buffer doubles until the item and its markers fit.
+					while ((ImageLen + MenuItemLen + 4) > r0)
 					{
 						r0 += r0;
 						tmp0 = Result;
@@ -673,7 +672,7 @@ namespace Borland.Vcl
 						// a highlight the first match is used.
 						if ((State & ((ushort) (MenuFlag.MF_HILITE))) != 0)
 							Item = I;
-						else if (Item >= 0)
+						else if ((Item >= 0) && (SubMenu < 0))
 							SubMenu = I;
 					}
 				}
@@ -704,7 +703,7 @@ namespace Borland.Vcl
 							else Message.Result = (nint) (byte) 3;
 							if ((State & ((ushort) (MenuFlag.MF_HILITE))) != 0)
 								Item = I;
-							else if (Item >= 0)
+							else if ((Item >= 0) && (SubMenu < 0))
 								SubMenu = I;
 						}
 					}
