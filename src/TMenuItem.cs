@@ -93,11 +93,17 @@ namespace Borland.Vcl
 				return;
 			if (Rebuild && (FParent != null) && (FParent.FHandle != 0))
 				FParent.RebuildHandle();
-			TMenuItem Root = this;
-			while (Root.FParent != null)
-				Root = Root.FParent;
+			TMenuItem Root = GetRoot();
 			if (Root.FOnChange != null)
 				Root.FOnChange(this, this, Rebuild);
+		}
+
+		private TMenuItem GetRoot()
+		{
+			TMenuItem Result = this;
+			while (Result.FParent != null)
+				Result = Result.FParent;
+			return Result;
 		}
 
 		protected internal nint GetHandle()
@@ -119,10 +125,8 @@ namespace Borland.Vcl
 
 		private void AppendChildren()
 		{
-			TMenuItem Root = this;
-			while (Root.FParent != null)
-				Root = Root.FParent;
-			bool OwnerDraw = (Root.FMenu != null) && Root.FMenu.IsOwnerDraw();
+			TMenu Menu = GetRoot().FMenu;
+			bool OwnerDraw = (Menu != null) && Menu.IsOwnerDraw();
 			foreach (TMenuItem Item in FItems)
 				if (Item.FVisible)
 				{

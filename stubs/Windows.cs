@@ -13,7 +13,7 @@ namespace Borland.Vcl
 	[Flags]
 	public enum MenuFlag : uint
 	{
-		MF_STRING = 0, MF_GRAYED = 1, MF_DISABLED = 2, MF_CHECKED = 8, MF_POPUP = 0x10,
+		MF_GRAYED = 1, MF_DISABLED = 2, MF_CHECKED = 8, MF_POPUP = 0x10,
 		MF_MENUBREAK = 0x40, MF_HILITE = 0x80, MF_OWNERDRAW = 0x100, MF_BYPOSITION = 0x400,
 		MF_SEPARATOR = 0x800,
 	}
