@@ -1273,8 +1273,8 @@ namespace Borland.Vcl
 
 		/// <summary>
 		/// The fallback match: the caption starts with C (case-insensitive) and contains no hotkey
-		/// marker. For non-popup entries the item is found through the parent menu's handle and
-		/// then indexed by position.
+		/// marker. For non-popup entries the item is found by its command id, as hidden items
+		/// have no native position.
 		/// </summary>
 		private static bool IsMenuReject(
 			[In] TMenu Self,
@@ -1283,7 +1283,8 @@ namespace Borland.Vcl
 			int I,
 			char C)
 		{
-			TMenuItem Item;
+			TMenuItem Item = null;
+			uint ItemID;
 			if ((State & ((ushort) (MenuFlag.MF_POPUP))) != 0)
 			{
 				Menu = Windows.GetSubMenu(Menu, I);
@@ -1291,9 +1292,9 @@ namespace Borland.Vcl
 			}
 			else
 			{
-				Item = Self.FindItem((int) Menu, TFindItemKind.fkHandle);
-				if ((Item != null) && (I < Item.Count))
-					Item = Item[I];
+				ItemID = Windows.GetMenuItemID(Menu, I);
+				if (ItemID != 0xFFFFFFFF)
+					Item = Self.FindItem((int) ItemID, TFindItemKind.fkCommand);
 			}
 			bool Result;
 			if ((Item != null) && !string.IsNullOrEmpty(Item.Caption))

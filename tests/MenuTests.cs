@@ -252,6 +252,8 @@ public class MenuTests
 		Assert.Equal(1 << 16, Char('d'));
 		Assert.Equal(2 << 16 | 4, Char('p'));
 		Assert.Equal(0, Char('b'));
+		Edit[0].Visible = false;
+		Assert.Equal(2 << 16 | 3, Char('p'));
 	}
 
 	[Fact]
