@@ -161,77 +161,38 @@ namespace Borland.Vcl
 			int Count;
 			int I;
 			ushort State;
-			int r0 = 512;
-			byte[] Result = null;
+			int ImageSize = 512;
+			byte[] Result = new byte[ImageSize];
 			string MenuItemText; 
-			byte[] MenuItem = null; int MenuItemLen;
-			byte[] tmp1;
-			byte[] tmp0; int tmp0Len;
-			int CopyLen;
-
-			tmp0 = Result;
-			tmp0Len = r0;
-			if (r0 < 0)
-				tmp0Len = 0;
-			tmp1 = new byte[tmp0Len];
-			if ((r0 > 0) && (tmp0 != null))
-			{
-				CopyLen = tmp0.Length;
-				if (CopyLen > r0)
-					CopyLen = r0;
-				if (CopyLen > 0) Array.Copy(tmp0, tmp1, CopyLen);
-			}
-			Result = tmp1;
+			byte[] MenuItem; int MenuItemLen;
 
 			ImageLen = 0;
 			Count = Windows.GetMenuItemCount(Menu);
 			if (Count > 0)
 				for (I = 0; I <= Count-1; I++)
 				{
-					MenuItemText = DoGetMenuString(Menu, (uint) I, 1024);
+					MenuItemText = DoGetMenuString(Menu, (uint) I, (uint) MenuFlag.MF_BYPOSITION);
 					MenuItem = Borland.Delphi.Units.System.BytesOf(MenuItemText);
-					MenuItemLen = MenuItem==null?0:MenuItem.Length;
+					MenuItemLen = MenuItem.Length;
 					// The buffer doubles until the item and its markers fit.
-					while ((ImageLen + MenuItemLen + 4) > r0)
+					while ((ImageLen + MenuItemLen + 4) > ImageSize)
 					{
-						r0 += r0;
-						tmp0 = Result;
-						tmp0Len = r0;
-						if (r0 < 0)
-							tmp0Len = 0;
-						tmp1 = new byte[tmp0Len];
-						if ((r0 > 0) && (tmp0 != null))
-						{
-							CopyLen = tmp0.Length;
-							if (CopyLen > r0)
-								CopyLen = r0;
-							if (CopyLen > 0) Array.Copy(tmp0, tmp1, CopyLen);
-						}
-						Result = tmp1;
+						ImageSize += ImageSize;
+						Array.Resize(ref Result, ImageSize);
 					}
-					Array.Copy(MenuItem, 0, Result, ImageLen, MenuItem==null?0:MenuItem.Length);
-					ImageLen += MenuItem==null?0:MenuItem.Length;
-					State = (ushort) Windows.GetMenuState(Menu, (uint) I, 1024);
+					Array.Copy(MenuItem, 0, Result, ImageLen, MenuItemLen);
+					ImageLen += MenuItemLen;
+					State = (ushort) Windows.GetMenuState(Menu, (uint) I, (uint) MenuFlag.MF_BYPOSITION);
 					if ((State & ((ushort) (MenuFlag.MF_DISABLED))) != 0) 
-						Result[ImageLen++] = (byte) 36;
+						Result[ImageLen++] = (byte) '$';
 					if ((State & ((ushort) (MenuFlag.MF_MENUBREAK))) != 0)
-						Result[ImageLen++] = (byte) 64;
+						Result[ImageLen++] = (byte) '@';
 					if ((State & ((ushort) (MenuFlag.MF_GRAYED))) != 0)
-						Result[ImageLen++] = (byte) 35;
-					Result[ImageLen++] = (byte) 59;
+						Result[ImageLen++] = (byte) '#';
+					Result[ImageLen++] = (byte) ';';
 				}
 
-			tmp0 = Result;
-			tmp1 = new byte[ImageLen];
-			if (tmp0 != null)
-			{
-				CopyLen = tmp0.Length;
-				if (CopyLen > ImageLen)
-					CopyLen = ImageLen;
-				if (CopyLen > 0)
-					Array.Copy(tmp0, tmp1, CopyLen);
-			}
-			Result = tmp1;
+			Array.Resize(ref Result, ImageLen);
 			return Result;
 		}
 
