@@ -128,25 +128,25 @@ namespace Borland.Vcl
 		internal TMenuAutoFlag GetAutoHotkeys()
 		{
 			TMenuAutoFlag Result =
-				cItemAutoFlagToMenu[(int) (byte) Items.FAutoHotkeys];
+				cItemAutoFlagToMenu[(int) Items.FAutoHotkeys];
 			return Result;
 		}
 
 		internal void SetAutoHotkeys([In] TMenuAutoFlag Value)
 		{
-			Items.FAutoHotkeys = cMenuAutoFlagToItem[(int) (byte) Value];
+			Items.FAutoHotkeys = cMenuAutoFlagToItem[(int) Value];
 		}
 
 		internal TMenuAutoFlag GetAutoLineReduction()
 		{
 			TMenuAutoFlag Result =
-				cItemAutoFlagToMenu[(int) (byte) Items.FAutoLineReduction];
+				cItemAutoFlagToMenu[(int) Items.FAutoLineReduction];
 			return Result;
 		}
 
 		internal void SetAutoLineReduction([In] TMenuAutoFlag Value)
 		{
-			Items.FAutoLineReduction = cMenuAutoFlagToItem[(int) (byte) Value];
+			Items.FAutoLineReduction = cMenuAutoFlagToItem[(int) Value];
 		}
 
 		/// <summary>
@@ -238,7 +238,7 @@ namespace Borland.Vcl
 			{
 				nint Menu = GetHandle();
 				tagMENUITEMINFO MenuInfo = default(tagMENUITEMINFO);
-				MenuInfo.fMask = 16; MenuInfo.cch = 80;
+				MenuInfo.fMask = Windows.MIIM_TYPE; MenuInfo.cch = 80;
 				MenuInfo.cbSize = (uint) Marshal.SizeOf (typeof(tagMENUITEMINFO));
 				MenuInfo.dwTypeData = Marshal.AllocHGlobal(80);
 				try
@@ -247,10 +247,10 @@ namespace Borland.Vcl
 					{
 						if (((((MenuInfo.fType & ((uint) (MenuType.MFT_RIGHTORDER | MenuType.MFT_RIGHTJUSTIFY)))) != 0) ? 1 : 0) != ((IsRightToLeft()) ? 1 : 0))
 						{
-							// The constant clears the right-order and right-justify bits.
+							// The mask clears the right-order and right-justify bits.
 							// Multiplying by 0 or 1 then sets them only for right-to-left.
-							MenuInfo.fType = (MenuInfo.fType & 4294942719) | ((uint) (MenuType.MFT_RIGHTORDER | MenuType.MFT_RIGHTJUSTIFY) * (uint) ((IsRightToLeft()) ? 1 : 0));
-							MenuInfo.fMask = 16;
+							MenuInfo.fType = (MenuInfo.fType & ~(uint) (MenuType.MFT_RIGHTORDER | MenuType.MFT_RIGHTJUSTIFY)) | ((uint) (MenuType.MFT_RIGHTORDER | MenuType.MFT_RIGHTJUSTIFY) * (uint) ((IsRightToLeft()) ? 1 : 0));
+							MenuInfo.fMask = Windows.MIIM_TYPE;
 							if (Windows.SetMenuItemInfo(Menu, 0, true, ref MenuInfo))
 								Windows.DrawMenuBar(WindowHandle);
 						}
@@ -520,7 +520,7 @@ namespace Borland.Vcl
 
 		/// <summary>Gets or sets the list of icons to be placed on the menu.</summary>
 		[Browsable(false)]
-		public TCustomImageList Images { get { var v = FImages; return v; } set { SetImages(value);} }
+		public TCustomImageList Images { get { return FImages; } set { SetImages(value);} }
 
 		public bool IsRightToLeft()
 		{
@@ -612,7 +612,7 @@ namespace Borland.Vcl
 			Count = Windows.GetMenuItemCount(Message.Menu);
 			for (I = 0; I <= Count - 1; I++)
 				{
-				State = (ushort) Windows.GetMenuState(Message.Menu, (uint) I, 1024);
+				State = (ushort) Windows.GetMenuState(Message.Menu, (uint) I, (uint) MenuFlag.MF_BYPOSITION);
 				if (IsMenuExecute(this, Message.Menu, State, I, Message.User))
 				{
 					if ((State & ((ushort) (MenuFlag.MF_DISABLED))) != 0)
@@ -625,9 +625,9 @@ namespace Borland.Vcl
 						if (FoundIndex < 0)
 						{
 							FoundIndex = I;
-							Message.Result = (nint) (byte) 2;
+							Message.Result = 2;
 						}
-						else Message.Result = (nint) (byte) 3;
+						else Message.Result = 3;
 						// With several matches, the item after the currently highlighted one is
 						// chosen, so pressing the same key repeatedly cycles through them. Without
 						// a highlight the first match is used.
@@ -648,7 +648,7 @@ namespace Borland.Vcl
 				{	
 					for (I = 0; I <= Count - 1; I++)
 					{
-						State = (ushort) Windows.GetMenuState(Message.Menu, (uint) I, 1024);
+						State = (ushort) Windows.GetMenuState(Message.Menu, (uint) I, (uint) MenuFlag.MF_BYPOSITION);
 						if (IsMenuReject(this, Message.Menu, State, I, Message.User))
 						{
 							if ((State & ((ushort) (MenuFlag.MF_DISABLED))) != 0)
@@ -659,9 +659,9 @@ namespace Borland.Vcl
 							if (FoundIndex < 0)
 							{
 								FoundIndex = I;
-								Message.Result = (nint) (byte) 2;
+								Message.Result = 2;
 							}
-							else Message.Result = (nint) (byte) 3;
+							else Message.Result = 3;
 							if ((State & ((ushort) (MenuFlag.MF_HILITE))) != 0)
 								Item = I;
 							else if ((Item >= 0) && (SubMenu < 0))
@@ -681,10 +681,10 @@ namespace Borland.Vcl
 		}
 
 		[Browsable(false)]
-		public TMenuAutoFlag AutoHotkeys { get { var v = GetAutoHotkeys(); return v; } [param: In]set { SetAutoHotkeys(value);} }
+		public TMenuAutoFlag AutoHotkeys { get { return GetAutoHotkeys(); } [param: In]set { SetAutoHotkeys(value);} }
 
 		[Browsable(false)]
-		public TMenuAutoFlag AutoLineReduction { get { var v = GetAutoLineReduction(); return v; } [param: In]set { SetAutoLineReduction(value);} }
+		public TMenuAutoFlag AutoLineReduction { get { return GetAutoLineReduction(); } [param: In]set { SetAutoLineReduction(value);} }
 
 		public TBiDiMode BiDiMode
 		{
@@ -707,20 +707,20 @@ namespace Borland.Vcl
 
 		[THandle]
 		[Browsable(false)]
-		public nint Handle {[return: THandle]get { var v = GetHandle(); return v; } }
+		public nint Handle {[return: THandle]get { return GetHandle(); } }
 
 		[Browsable(false)]
-		public bool OwnerDraw { get { var v = FOwnerDraw; return v; } set { SetOwnerDraw(value);} }
+		public bool OwnerDraw { get { return FOwnerDraw; } set { SetOwnerDraw(value);} }
 
 		[Browsable(false)]
-		public bool ParentBiDiMode { get { var v = FParentBiDiMode; return v; } set { SetParentBiDiMode(value);} }
+		public bool ParentBiDiMode { get { return FParentBiDiMode; } set { SetParentBiDiMode(value);} }
 
 		[THandle]
 		[Browsable(false)]
-		public nint WindowHandle {[return: THandle]get { var v = FWindowHandle; return v; } [param: THandle]set { SetWindowHandle(value);} }
+		public nint WindowHandle {[return: THandle]get { return FWindowHandle; } [param: THandle]set { SetWindowHandle(value);} }
 
 		[Browsable(true)]
-		public TMenuItem Items { get { var v = FItems; return v; } }
+		public TMenuItem Items { get { return FItems; } }
 
 
 		[return: TComponentName]
@@ -767,7 +767,7 @@ namespace Borland.Vcl
 
 		[Browsable(true)]
 		[Variant]
-		public object Tag {[return: Variant]get { var v = GetTag(); return v; } [param: Variant]set { SetTag(value);} }
+		public object Tag {[return: Variant]get { return GetTag(); } [param: Variant]set { SetTag(value);} }
 
 		protected internal void SetTag([Variant] object Value)
 		{

@@ -60,7 +60,7 @@ namespace Borland.Vcl
 			public string Text;
 		}
 
-		private const uint MIIM_TYPE = 0x10;
+		public const uint MIIM_TYPE = 0x10;
 		private const uint StateFlags = (uint) (MenuFlag.MF_GRAYED | MenuFlag.MF_DISABLED |
 			MenuFlag.MF_CHECKED | MenuFlag.MF_HILITE);
 
