@@ -112,15 +112,13 @@ namespace Borland.Vcl
 		internal bool UpdateImage()
 		{
 			bool Result = false;
-			byte[] FMenuImageMenu = null;
-
-			FMenuImageMenu = new byte[0];
+			byte[] NewImage = new byte[0];
 			if (FWindowHandle != 0)
-				FMenuImageMenu = BuildMenuImage(Handle);
-			if (!ImageEqual(FMenuImage, FMenuImageMenu))
+				NewImage = BuildMenuImage(Handle);
+			if (!ImageEqual(FMenuImage, NewImage))
 			{
 				Result = true;
-				FMenuImage = FMenuImageMenu;
+				FMenuImage = NewImage;
 			}
 			return Result;
 		}
@@ -482,9 +480,9 @@ namespace Borland.Vcl
 
 		public TMenuItem FindItem(int Value, TFindItemKind Kind)
 		{
-			ca V0 = new ca(); V0.Value = Value; V0.Kind = Kind;
-			IterateMenus(new TIterator(V0.Find), Items.FMerged, Items);
-			TMenuItem Result = V0.FoundItem;
+			ca Frame = new ca(); Frame.Value = Value; Frame.Kind = Kind;
+			IterateMenus(new TIterator(Frame.Find), Items.FMerged, Items);
+			TMenuItem Result = Frame.FoundItem;
 			return Result;
 		}
 
@@ -531,11 +529,11 @@ namespace Borland.Vcl
 		[UIPermission(SecurityAction.LinkDemand, Window=UIPermissionWindow.AllWindows)]
 		public virtual bool IsShortCut(ref TWMKey Message)
 		{
-			cj XFrame = new cj();
-			TMenu.Result Result;
-			XFrame.ShortCut = ShortCutFromMessage(Message);
+			cj Frame = new cj();
+			TClickResult Result;
+			Frame.ShortCut = ShortCutFromMessage(Message);
 			ci ShortCutMenu = new ci(FItems);
-			XFrame.ShortCutItem = new ci(null);
+			Frame.ShortCutItem = new ci(null);
 			// The root and the found item are pushed on ShortCutItems for the whole dispatch. Each
 			// push is paired with a Pop in a finally, so the stack stays balanced even if a
 			// handler throws.
@@ -544,15 +542,15 @@ namespace Borland.Vcl
 			{
 				do
 				{
-					Result = TMenu.Result.crDisabled;
-					XFrame.ShortCutItem.Value = FindItem((ushort) XFrame.ShortCut,
+					Result = TClickResult.crDisabled;
+					Frame.ShortCutItem.Value = FindItem((ushort) Frame.ShortCut,
 						TFindItemKind.fkShortCut);
-					if (XFrame.ShortCutItem.Value != null)
+					if (Frame.ShortCutItem.Value != null)
 					{
-						ShortCutItems.Push(XFrame.ShortCutItem);
+						ShortCutItems.Push(Frame.ShortCutItem);
 						try
 						{
-							Result = DispatchShortCutMenuItem(this, ref XFrame, ref XFrame.ShortCutItem.Value, 0);
+							Result = DispatchShortCutMenuItem(this, ref Frame, ref Frame.ShortCutItem.Value, 0);
 						}
 						finally
 						{
@@ -560,13 +558,13 @@ namespace Borland.Vcl
 						}
 					}
 				}
-				while (ShortCutMenu.Value != null && Result == TMenu.Result.crShortCutMoved);
+				while (ShortCutMenu.Value != null && Result == TClickResult.crShortCutMoved);
 			}
 			finally
 			{
 				ShortCutItems.Pop();
 			}
-			bool Result1 = ((XFrame.ShortCutItem.Value == null) &&
+			bool Result1 = ((Frame.ShortCutItem.Value == null) &&
 				(ShortCutMenu.Value != null)) != true;
 			return Result1;
 		}
@@ -1139,22 +1137,22 @@ namespace Borland.Vcl
 		/// returns crDisabled if any item on the path is disabled, and crShortCutFreed if the
 		/// shortcut no longer maps to any item.
 		/// </summary>
-		private static TMenu.Result DispatchShortCutMenuItem(
+		private static TClickResult DispatchShortCutMenuItem(
 			[In] TMenu Self,
 			[In] ref cj Frame,
 			ref TMenuItem Item,
 			int Level)
 		{
-			TMenu.Result Result = TMenu.Result.crClicked;
+			TClickResult Result = TClickResult.crClicked;
 			TMenuItem ParentItem = Item.Parent;
 			if (ParentItem != null)
 				Result = DispatchShortCutMenuItem(Self, ref Frame, ref ParentItem, Level + 1);
-			if ((Result == TMenu.Result.crDisabled) || (Result == TMenu.Result.crShortCutFreed))
+			if ((Result == TClickResult.crDisabled) || (Result == TClickResult.crShortCutFreed))
 				return Result;
 			// An ancestor's Click handler changed the menu. The shortcut is looked up again and
 			// the item at the same depth is re-derived from it, so the walk continues on the
 			// current tree.
-			if (Result == TMenu.Result.crShortCutMoved)
+			if (Result == TClickResult.crShortCutMoved)
 			{
 				if ((Frame.ShortCutItem.Value == null) ||
 					(Frame.ShortCutItem.Value.ShortCut != Frame.ShortCut))
@@ -1162,7 +1160,7 @@ namespace Borland.Vcl
 					Frame.ShortCutItem.Value = Self.FindItem((ushort) Frame.ShortCut,
 						TFindItemKind.fkShortCut);
 					if (Frame.ShortCutItem.Value == null)
-						return TMenu.Result.crShortCutFreed;
+						return TClickResult.crShortCutFreed;
 				}
 				Item = ParentAtLevel(Frame.ShortCutItem.Value, Level);
 				// If the re-found item no longer sits under the same parent, the path has changed,
@@ -1172,7 +1170,7 @@ namespace Borland.Vcl
 				// At the leaf, a successful re-resolution counts as a normal click, so IsShortCut
 				// does not loop again.
 				if (Level == 0)
-					Result = TMenu.Result.crClicked;
+					Result = TClickResult.crClicked;
 			}
 			if (Item.Enabled)
 			{
@@ -1187,7 +1185,7 @@ namespace Borland.Vcl
 					if ((Frame.ShortCutItem.Value == null) ||
 						((Item != Frame.ShortCutItem.Value) &&
 						(Frame.ShortCutItem.Value.ShortCut != Frame.ShortCut)))
-						Result = TMenu.Result.crShortCutMoved;
+						Result = TClickResult.crShortCutMoved;
 				}
 				catch (Exception E)
 				{
@@ -1201,7 +1199,7 @@ namespace Borland.Vcl
 					Borland.Delphi.Units.System.atj = null;
 				}
 			}
-			else Result = TMenu.Result.crDisabled;
+			else Result = TClickResult.crDisabled;
 			return Result;
 		}
 
@@ -1304,7 +1302,7 @@ namespace Borland.Vcl
 			}
 
 		}
-		internal enum Result : byte
+		internal enum TClickResult : byte
 		{
 			crDisabled = 0,
 			crClicked = 1,
